@@ -1,0 +1,6 @@
+using UnityEngine;
+
+public class AvatarMetadataHolder : MonoBehaviour
+{
+    public string URL;
+}

@@ -1,0 +1,10 @@
+using ReadyPlayerMe;
+
+public struct AvatarPosition
+{
+    public int Index;
+    public ReadyPlayerMe.OutfitGender Gender;
+
+    public static AvatarPosition Empty => new AvatarPosition { Index = -1 }; 
+    public bool IsEmpty => Index == -1;
+}

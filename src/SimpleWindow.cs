@@ -1,0 +1,9 @@
+using UnityEngine;
+
+public class SimpleWindow : MonoBehaviour
+{
+    public void SetActiveWindow(bool value)
+    {
+
+    }
+}

@@ -1,0 +1,32 @@
+using Numba.Awaiting.Engine;
+using System.Collections;
+using System.Threading;
+
+public class WaitForUpdate
+{
+    public ManualAwaiter GetAwaiter()
+    {
+        var awaiter = new ManualAwaiter();
+
+        if (ContextHelper.IsMainThread)
+        {
+            RoutineHelper.Instance.StartCoroutine(WaitOneFrameAndRunContinuationRoutine(awaiter));
+        }
+        else
+        {
+            ContextHelper.UnitySynchronizationContext.Post(new SendOrPostCallback((object state) =>
+            {
+                awaiter.RunContinuation();                
+            }), null);
+        }
+
+        return awaiter;
+    }
+
+
+    private IEnumerator WaitOneFrameAndRunContinuationRoutine(ManualAwaiter awaiter)
+    {
+        yield return null;
+        awaiter.RunContinuation();
+    }
+}
