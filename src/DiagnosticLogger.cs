@@ -39,7 +39,7 @@ public static class DiagnosticLogger
         }
         catch (Exception ex)
         {
-            Debug.LogWarning($"[DiagLog] Failed to init: {ex.Message}");
+            UnityEngine.Debug.LogWarning($"[DiagLog] Failed to init: {ex.Message}");
             _logPath = null;
         }
     }

@@ -1,0 +1,7 @@
+public enum ExhibitionType
+{
+    NONE = 0,
+    Public = 1,
+    Private = 2,
+    Demo = 3
+}

@@ -1,0 +1,6 @@
+using UnityEngine;
+
+public interface ITooltipHolder
+{
+    GameObject Tooltip { get; }
+}
