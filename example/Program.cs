@@ -55,7 +55,7 @@ public static class Program
         guest._tooltip = Tooltip(guest.transform, "Enter without an account");
         NewButton("ForgotPassword", authorization.transform, 0, -220, "Forgot password?", authorizationPanel.OnForgotPasswordClick);
 
-        var registration = Panel("Registration", canvas.transform, false);
+        var registration = Panel("Registration", authorization.transform, false);
         var registrationPanel = registration.gameObject.AddComponent<RegistrationPanel>();
         Set(registrationPanel, "_canvasGroup", registration);
         Set(registrationPanel, "_loginInput", Field("Email", registration.transform, 0, 200));
@@ -65,7 +65,7 @@ public static class Program
         NewButton("RegistrationSubmit", registration.transform, 0, -100, "Register", registrationPanel.OnSubmitClick);
         NewButton("Cancel", registration.transform, 0, -170, "Cancel", registrationPanel.OnCancelClick);
 
-        var guestGroup = Panel("GuestPanel", canvas.transform, false);
+        var guestGroup = Panel("GuestPanel", authorization.transform, false);
         var guestPanel = guestGroup.gameObject.AddComponent<AuthorizeAsGuestPanel>();
         Set(guestPanel, "_canvasGroup", guestGroup);
         Set(guestPanel, "_firstNameInput", Field("FirstName", guestGroup.transform, 0, 100));
