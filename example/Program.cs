@@ -196,10 +196,13 @@ public static class Program
         NewButton("Close", allertGroup.transform, 0, -200, "Close", allert.CloseWindow);
 
         var awaiter = NewCanvas("Awaiter", 100);
-        awaiter.AddComponent<Image>().color = new Color(0, 0, 0, 0.5f);
+        var shade = awaiter.AddComponent<Image>();
+        shade.color = new Color(0, 0, 0, 0.5f);
+        shade.raycastTarget = false;
         awaiter.GetComponent<Canvas>().enabled = false;
         Node("Spinner", awaiter.transform, 0, 0, 100, 100).AddComponent<ImageRotator>();
         awaiter.transform.GetChild(0).GetComponent<Image>().sprite = NewSprite("Spinner");
+        awaiter.transform.GetChild(0).GetComponent<Image>().raycastTarget = false;
 
         Set(ui, "_authorization", authorization);
         Set(ui, "_mainMenu", mainMenu);

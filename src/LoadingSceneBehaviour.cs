@@ -12,8 +12,9 @@ public class LoadingSceneBehaviour : MonoBehaviour
     {
     }
 
-    public void TryAuthorization(string login, string password)
+    public async void TryAuthorization(string login, string password)
     {
+        HandleAuthorizationResult(await ApplicationBehaviour.Instance.CloudProvider.TryAuthorization(login, password));
     }
 
     private void HandleAuthorizationResult((bool IsSusccessAuth, string ErrorMessage) result)
@@ -35,6 +36,7 @@ public class LoadingSceneBehaviour : MonoBehaviour
 
     public void LoadExhibition(ExhibitionData selectedInfo)
     {
+        ApplicationBehaviour.Instance.LoadExhibition(selectedInfo);
     }
 
     public void OnAvatarChanged(string avatarUrl)
