@@ -127,27 +127,29 @@ public sealed class Launcher : IDisposable
 /// <summary>The player loop on a thread of its own; Run executes a body on it (the main thread) and waits for it.</summary>
 public static class Engine
 {
-    public static readonly Server Server;
-    public static readonly ApplicationBehaviour App;
+    public static readonly Server Server = Start();
+    static readonly Lazy<ApplicationBehaviour> _app = new Lazy<ApplicationBehaviour>(() => Run(() =>
+    {
+        PlayerPrefs.SetInt("link_protocol_active", 1);
+        ApplicationBehaviour app = null;
+        SceneManager.LoadScene("Tests", () =>
+        {
+            var go = new GameObject("Application");
+            app = go.AddComponent<ApplicationBehaviour>();
+            Set(app, "_cloudProvider", go.AddComponent<LanrolinCloudProvider>());
+        });
+        return Task.FromResult(app);
+    }).Result);
 
-    static Engine()
+    public static ApplicationBehaviour App => _app.Value;
+
+    static Server Start()
     {
         Environment.SetEnvironmentVariable("UNITY_USER_DIR", Directory.CreateTempSubdirectory("engine").FullName);
-        Server = new Server();
-        Environment.SetEnvironmentVariable("WEB_STANDIN", Server.Url);
+        var server = new Server();
+        Environment.SetEnvironmentVariable("WEB_STANDIN", server.Url);
         new Thread(() => Player.Run()) { IsBackground = true }.Start();
-        App = Run(() =>
-        {
-            PlayerPrefs.SetInt("link_protocol_active", 1);
-            ApplicationBehaviour app = null;
-            SceneManager.LoadScene("Tests", () =>
-            {
-                var go = new GameObject("Application");
-                app = go.AddComponent<ApplicationBehaviour>();
-                Set(app, "_cloudProvider", go.AddComponent<LanrolinCloudProvider>());
-            });
-            return Task.FromResult(app);
-        }).Result;
+        return server;
     }
 
     public static Task Run(Func<Task> body) => Run(async () => { await body(); return true; });

@@ -206,6 +206,7 @@ public class LauncherTests
         var screen = launcher.SignIn();
         Assert.Contains($"avatars RootM: [{Models}bundled-man.glb], DummyMan, {Models}man-1.glb", screen);
         Assert.Contains("Male: toggle on; sprite GenderOn", screen);
+        Assert.Contains("EventsTab: toggle off; colour RGBA(0.500, 0.500, 0.500, 1.000)", screen);
         launcher.Send("click Previous");
         Assert.Contains($"[{Models}bundled-man.glb]", launcher.Screen());
         launcher.Send("click Next");
@@ -220,7 +221,7 @@ public class LauncherTests
         Assert.Contains("Female: toggle on; sprite GenderOn", screen);
         Assert.Contains("Male: toggle off; sprite GenderOff", screen);
         launcher.Send("click SubmitAvatar");
-        launcher.Until("EventsTab: toggle on");
+        Assert.Contains("AvatarsTab: toggle off; colour RGBA(0.600, 0.600, 0.800, 1.000)", launcher.Until("EventsTab: toggle on"));
         Assert.Equal("DummyWoman", server.Visitor.AvatarData);
         launcher.Send("click AvatarsTab");
         Assert.DoesNotContain(Ready, launcher.Until("avatars RootW: [DummyWoman]"));
