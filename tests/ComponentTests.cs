@@ -20,6 +20,12 @@ public class ComponentTests
 
     static T Add<T>(string name) where T : Component => new GameObject(name).AddComponent<T>();
 
+    static async Task Eventually(Func<bool> condition)
+    {
+        for (int i = 0; i < 100 && !condition(); i++) await Task.Delay(50);
+        Assert.True(condition());
+    }
+
     [Fact]
     public Task Timed_alert_closes_itself_and_a_question_runs_only_its_own_answers() => Engine.Run(async () =>
     {
@@ -37,8 +43,7 @@ public class ComponentTests
 
         window.ShowAllert("Saved", 0.2f);
         Assert.Equal(("Saved", 1f), (text.text, group.alpha));
-        await Task.Delay(400);
-        Assert.Equal(0f, group.alpha);
+        await Eventually(() => group.alpha == 0f);
 
         string answer = null;
         window.ShowQuestion("Enter?", () => answer = "first yes", () => answer = "first no");
@@ -76,8 +81,7 @@ public class ComponentTests
         sounds.PlayButtonClick();
         var source = GameObject.Find("AudioSource").GetComponent<AudioSource>();
         Assert.True(source.clip == click && source.isPlaying);
-        await Task.Delay(300);
-        Assert.Null(GameObject.Find("AudioSource"));
+        await Eventually(() => GameObject.Find("AudioSource") == null);
 
         var error = Add<ErrorWindow>("Error");
         Engine.Set(error, "_messageField", Add<TextMeshProUGUI>("Message"));
@@ -223,7 +227,7 @@ public class ComponentTests
         Assert.Equal((true, ""), await cloud.TryAuthorization("visitor@expo.example", "exhibition2026"));
         cloud.Metric_ExhibitionEnter(3);
         cloud.Metric_ExhibitionExit(3);
-        while (Engine.Server.Visitor.Leaves.Count == 0) await Task.Delay(50);
+        await Eventually(() => Engine.Server.Visitor.Leaves.Count > 0);
         Assert.Equal((3, 3), (Engine.Server.Visitor.Visits[0], Engine.Server.Visitor.Leaves[0]));
 
         var scene = Add<LoadingSceneBehaviour>("LoadingScene");
@@ -234,7 +238,7 @@ public class ComponentTests
         Engine.Set(menu, "_errorCanvas", errorCanvas);
         Engine.Set(menu, "_errorTextField", Add<TextMeshProUGUI>("ErrorText"));
         scene.TryAuthorization("visitor@expo.example", "wrong");
-        while (!errorCanvas.activeSelf) await Task.Delay(50);
+        await Eventually(() => errorCanvas.activeSelf);
         Assert.Equal("Invalid username or password", Engine.Get<TMP_Text>(menu, "_errorTextField").text);
     });
 }

@@ -80,14 +80,15 @@ namespace Numba.Awaiting.Engine
         public static SynchronizationContext UnitySynchronizationContext => Player.context;
     }
 
-    /// <summary>Completed by RunContinuation; a continuation registered after that is posted to the main thread.</summary>
+    /// <summary>Completed by RunContinuation; off the main thread it reports completion only through a continuation posted
+    /// to the main thread, so an await always resumes there.</summary>
     public class ManualAwaiter : INotifyCompletion
     {
         private readonly object _gate = new object();
         private Action _continuation;
         private volatile bool _completed;
 
-        public bool IsCompleted => _completed;
+        public bool IsCompleted => _completed && ContextHelper.IsMainThread;
         public void GetResult() { }
 
         public void OnCompleted(Action continuation)
