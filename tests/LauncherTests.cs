@@ -76,7 +76,8 @@ public class LauncherTests
         launcher.Send("click Remember");
         launcher.SignIn();
         launcher.Start();
-        var screen = launcher.Until("Login: [visitor@expo.example]");
+        var screen = launcher.Output;
+        Assert.Contains("Login: [visitor@expo.example]", screen);
         Assert.Contains("Password: [exhibition2026]", screen);
         Assert.Contains("Remember: toggle on", screen);
 
@@ -206,7 +207,7 @@ public class LauncherTests
         var screen = launcher.SignIn();
         Assert.Contains($"avatars RootM: [{Models}bundled-man.glb], DummyMan, {Models}man-1.glb", screen);
         Assert.Contains("Male: toggle on; sprite GenderOn", screen);
-        Assert.Contains("EventsTab: toggle off; colour RGBA(0.500, 0.500, 0.500, 1.000)", screen);
+        Assert.Contains("EventsTab: toggle off; colour RGBA(0.600, 0.600, 0.800, 1.000)", screen);
         launcher.Send("click Previous");
         Assert.Contains($"[{Models}bundled-man.glb]", launcher.Screen());
         launcher.Send("click Next");

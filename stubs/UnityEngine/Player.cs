@@ -66,9 +66,9 @@ namespace UnityEngine
             Time.deltaTime = Time.frameCount == 0 ? 0f : now - Time.time;
             Time.time = now;
             Time.frameCount++;
+            foreach (var b in behaviours.ToList()) if (b.live && !b.started) { b.started = true; Send(b, "Start"); }
             if (now >= waitUntil && commands.TryDequeue(out var command)) Execute(command);
             context.Run();
-            foreach (var b in behaviours.ToList()) if (b.live && !b.started) { b.started = true; Send(b, "Start"); }
             foreach (var b in behaviours.ToList()) if (b.live && b.started) Send(b, "Update");
             foreach (var r in routines.ToList()) if (!r.handle.done && Ready(r)) Step(r);
             routines.RemoveAll(r => r.handle.done);

@@ -153,22 +153,20 @@ namespace UnityEngine.UI
         }
     }
 
-    /// <summary>interactable is false also under a CanvasGroup that is not interactable.</summary>
+    /// <summary>interactable is the own flag; IsInteractable is false also under a CanvasGroup that is not interactable.</summary>
     public class Selectable : UIBehaviour, IPointerEnterHandler, IPointerExitHandler
     {
         [SerializeField] private bool m_Interactable = true;
         public Graphic targetGraphic;
 
-        public bool interactable
+        public bool interactable { get => m_Interactable; set => m_Interactable = value; }
+
+        public bool IsInteractable()
         {
-            get
-            {
-                if (!m_Interactable) return false;
-                for (var t = transform; t != null; t = t.parent)
-                    if (t.gameObject.GetComponent<CanvasGroup>() is CanvasGroup g && !g.interactable) return false;
-                return true;
-            }
-            set => m_Interactable = value;
+            if (!m_Interactable) return false;
+            for (var t = transform; t != null; t = t.parent)
+                if (t.gameObject.GetComponent<CanvasGroup>() is CanvasGroup g && !g.interactable) return false;
+            return true;
         }
 
         public virtual void OnPointerEnter(PointerEventData eventData) { }
@@ -182,7 +180,7 @@ namespace UnityEngine.UI
 
         public virtual void OnPointerClick(PointerEventData eventData)
         {
-            if (isActiveAndEnabled && interactable) onClick.Invoke();
+            if (isActiveAndEnabled && IsInteractable()) onClick.Invoke();
         }
     }
 
@@ -231,7 +229,7 @@ namespace UnityEngine.UI
 
         public virtual void OnPointerClick(PointerEventData eventData)
         {
-            if (isActiveAndEnabled && interactable) isOn = !isOn;
+            if (isActiveAndEnabled && IsInteractable()) isOn = !isOn;
         }
     }
 
