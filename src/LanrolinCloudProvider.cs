@@ -225,7 +225,7 @@ public class LanrolinCloudProvider : MonoBehaviour
         if (result != null && result.status)
         {
             await data.FillAdditionalData(result.data);
-            _avaliableExhibitions.Add(data);
+            lock (_avaliableExhibitions) _avaliableExhibitions.Add(data);
             onCompleted?.Invoke();
             return data;
         }
