@@ -121,6 +121,7 @@ public class LauncherTests
         var screen = launcher.Until(s => s.Contains("avatars RootM") && !s.Contains(Ready));
         Assert.DoesNotContain("CreateCustomAvatar", screen);
         Assert.Contains(server.Store.Accounts, a => a.Guest && a.FirstName == "Ivan");
+        Assert.DoesNotContain("BTN_FORCE", launcher.Log);
     }
 
     [Fact]
