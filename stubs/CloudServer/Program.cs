@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
@@ -27,7 +28,8 @@ public static class CloudServer
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
         builder.Logging.AddFilter("Microsoft.Hosting.Lifetime", LogLevel.Information); // keeps "Now listening on: <url>"
         builder.Services.Configure<ConsoleLifetimeOptions>(o => o.SuppressStatusMessages = true);
-        builder.Services.AddSingleton(Store.Load(Path.Combine(AppContext.BaseDirectory, "data.json")));
+        var state = builder.Configuration["state-file"]; // --state-file FILE keeps the accounts across restarts
+        builder.Services.AddSingleton(Store.Load(Path.Combine(AppContext.BaseDirectory, "data.json"), state));
         var app = builder.Build();
         var store = app.Data();
         var root = app.Environment.ContentRootPath;
@@ -42,7 +44,11 @@ public static class CloudServer
                 if (needsToken && (acc = store.ByToken(req.Query["access-token"])) == null)
                     return Envelope(false, "Invalid access token", null);
                 object result;
-                lock (store) result = handler(acc, req, form);
+                lock (store)
+                {
+                    result = handler(acc, req, form);
+                    if (state != null) store.Save(state);
+                }
                 return result is Failure f ? Envelope(false, f.Message, null) : result is Success s ? Envelope(true, s.Message, s.Data) : Envelope(true, "", result);
             });
         }
@@ -206,10 +212,30 @@ public class Store
     public List<Account> Accounts { get; set; } = new List<Account>();
     public List<AvatarInfo> Avatars { get; set; } = new List<AvatarInfo>();
     public List<Event> Events { get; set; } = new List<Event>();
-    public Dictionary<string, Account> Tokens { get; } = new Dictionary<string, Account>();
+    [JsonIgnore] public Dictionary<string, Account> Tokens { get; } = new Dictionary<string, Account>();
 
-    public static Store Load(string path) =>
-        JsonSerializer.Deserialize<Store>(File.ReadAllText(path), new JsonSerializerOptions { PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower });
+    static readonly JsonSerializerOptions Options = new JsonSerializerOptions
+        { PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower, PreferredObjectCreationHandling = JsonObjectCreationHandling.Populate };
+
+    // The data file, then the accounts and tokens of the state file when there is one.
+    public static Store Load(string path, string state = null)
+    {
+        var store = JsonSerializer.Deserialize<Store>(File.ReadAllText(path), Options);
+        if (!File.Exists(state)) return store;
+        var saved = JsonSerializer.Deserialize<Saved>(File.ReadAllText(state), Options);
+        store.Accounts = saved.Accounts;
+        foreach (var (token, index) in saved.Tokens) store.Tokens[token] = store.Accounts[index];
+        return store;
+    }
+
+    public void Save(string state) => File.WriteAllText(state, JsonSerializer.Serialize(
+        new Saved { Accounts = Accounts, Tokens = Tokens.ToDictionary(t => t.Key, t => Accounts.IndexOf(t.Value)) }, Options));
+
+    class Saved
+    {
+        public List<Account> Accounts { get; set; }
+        public Dictionary<string, int> Tokens { get; set; }
+    }
 
     // Sign-in name: the username or the e-mail, case-insensitive; guests have neither.
     public Account Find(string login) => string.IsNullOrWhiteSpace(login) ? null : Accounts.FirstOrDefault(a =>
