@@ -1,7 +1,8 @@
 #!/usr/bin/env bash
 # Starts the launcher as a user does: builds it, starts the stand-in cloud server on a loopback port (STANDIN_PORT, 5080 by
-# default) with its accounts kept in a state file (STANDIN_STATE, .standin/cloud.json by default), points WEB_STANDIN at it, runs the launcher with the console (arguments such as --dev or --url=...=HASH are passed
-# on) and stops the server when the launcher ends.
+# default) with its accounts kept in a state file (STANDIN_STATE, .standin/cloud.json by default), points WEB_STANDIN at it,
+# runs the launcher with the console (arguments such as --dev or --url=...=HASH are passed on) and stops the server when the
+# launcher ends.
 set -e
 cd "$(dirname "$0")/.."
 log=$(mktemp)
