@@ -14,6 +14,7 @@ public class AllertWindow : MonoBehaviour
     [SerializeField] Button _noButton;
 
     bool _isOpened;
+    int _openCount;
 
     /// <summary>
     /// A duration of zero or less keeps it open until closed; 2.5 gives 2500 ms.
@@ -28,9 +29,13 @@ public class AllertWindow : MonoBehaviour
         OpenWindow();
         if (duration > 0)
         {
-            // This close runs even if another alert or question replaced this one meanwhile.
+            // Skipped when another alert or question replaced this one meanwhile.
+            var openCount = _openCount;
             await Task.Delay((int)(duration * 1000));
-            CloseWindow();
+            if (openCount == _openCount)
+            {
+                CloseWindow();
+            }
         }
     }
 
@@ -65,6 +70,7 @@ public class AllertWindow : MonoBehaviour
     public void CloseWindow()
     {
         _canvas.SetActive(false);
+        _isOpened = false;
         if (_bottomMenu != null)
         {
             _bottomMenu.SetActive(false);
@@ -74,5 +80,7 @@ public class AllertWindow : MonoBehaviour
     public void OpenWindow()
     {
         _canvas.SetActive(true);
+        _isOpened = true;
+        _openCount++;
     }
 }

@@ -464,7 +464,7 @@ public class ApplicationBehaviour : Singleton<ApplicationBehaviour>
         EventHash = string.Empty;
 
         DiagnosticLogger.Log("LAUNCH_CLIENT", "path=" + _lanrolinClientPath);
-        var proc = Process.Start(_lanrolinClientPath, string.Format("-token {0} -exhibitionID {1}", _cloudProvider.Token, selectedInfo.Id));
+        using var proc = Process.Start(_lanrolinClientPath, string.Format("-token {0} -exhibitionID {1}", _cloudProvider.Token, selectedInfo.Id));
         DiagnosticLogger.Log("LAUNCH_CLIENT", "pid=" + proc.Id + " waiting for exit...");
         proc.WaitForExit();
         DiagnosticLogger.Log("LAUNCH_CLIENT", "exited with code=" + proc.ExitCode);

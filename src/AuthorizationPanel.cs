@@ -74,6 +74,8 @@ public class AuthorizationPanel : MonoBehaviour
         else
         {
             PlayerPrefs.DeleteKey("LanrolinRemember");
+            PlayerPrefs.DeleteKey("LanrolinKeyA");
+            PlayerPrefs.DeleteKey("LanrolinKeyB");
             PlayerPrefs.Save(); //do it here cos close app no call OnApplicationQuit()
         }
 

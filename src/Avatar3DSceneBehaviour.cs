@@ -29,6 +29,7 @@ public class Avatar3DSceneBehaviour : MonoBehaviour
     private int _needLoadCount = 0;
     private AvatarPosition _currentSelectedAvatar = AvatarPosition.Empty;
     private int _startAvatarIndex = 0;
+    private string _customAvatar;
 
     private volatile int _distanceMen = 0;
     private volatile int _distanceWomen = 0;
@@ -56,14 +57,9 @@ public class Avatar3DSceneBehaviour : MonoBehaviour
 
         if (!_currentSelectedAvatar.IsEmpty)
         {
-            if(_currentSelectedAvatar.Gender == OutfitGender.Masculine)
-            {
-                _menAvatars.RemoveAt(_menAvatars.Count - 1);
-            }
-            else if(_currentSelectedAvatar.Gender == OutfitGender.Feminine)
-            {
-                _womenAvatars.RemoveAt(_womenAvatars.Count - 1);
-            }
+            // The custom avatar that the last load added to a list is dropped; the configured ones stay.
+            _menAvatars.Remove(_customAvatar);
+            _womenAvatars.Remove(_customAvatar);
         }
 
         _internalAfterLoadingAllAvatarsAction = null;
@@ -140,6 +136,7 @@ public class Avatar3DSceneBehaviour : MonoBehaviour
         if (!string.IsNullOrEmpty(currentAvatar) && !_menAvatars.Contains(currentAvatar) && !_womenAvatars.Contains(currentAvatar))
         {
             _needLoadCount += 1;
+            _customAvatar = currentAvatar;
             avatarLoader.LoadAvatar(currentAvatar, OutfitGender.Neutral);
         }
 

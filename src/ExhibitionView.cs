@@ -26,7 +26,7 @@ public class ExhibitionView : MonoBehaviour
         _nameField.text = info.Name;
         _descriptionField.text = info.Description;
 
-        if (info.ExhibitionImage.URI == "https://avatar-editor.example" || string.IsNullOrEmpty(info.ExhibitionImage.URI))
+        if (info.ExhibitionImage?.URI == "https://avatar-editor.example" || string.IsNullOrEmpty(info.ExhibitionImage?.URI))
         {
             _exhibitionImage.sprite = null;
             _exhibitionImage.color = Color.red;

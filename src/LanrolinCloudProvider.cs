@@ -135,7 +135,7 @@ public class LanrolinCloudProvider : MonoBehaviour
         string requestLink = $"{ApplicationBehaviour.CLOUD_API_LINK}profile/?access-token={_cloudApiAccesToken}";
         var result = await GetApiRequest<ProfileResponce>(requestLink);
 
-        if (result.status)
+        if (result != null && result.status)
         {
             _userProfile = result.data;
             _userProfile.Initialize(_cloudApiAccesToken);
@@ -143,7 +143,7 @@ public class LanrolinCloudProvider : MonoBehaviour
         }
         else
         {
-            _errorMessage = result.message;
+            _errorMessage = result?.message ?? "No responce from the server";
             return false;
         }
     }
@@ -160,7 +160,7 @@ public class LanrolinCloudProvider : MonoBehaviour
         var sw = new System.Diagnostics.Stopwatch();
         sw.Start();
 
-        if (result.status)
+        if (result != null && result.status)
         {
             int total = result.data.Count;
             Interlocked.Exchange(ref _exhibitionsLoadTotal, total);
@@ -175,15 +175,12 @@ public class LanrolinCloudProvider : MonoBehaviour
                 for (int i = batchStart; i < batchEnd; i++)
                 {
                     int idx = i;
-                    _ = Task.Run(async () =>
+                    TryGetExhibitionInfo(result.data[idx], () =>
                     {
-                        await TryGetExhibitionInfo(result.data[idx], () =>
-                        {
-                            Interlocked.Increment(ref batchDone);
-                            Interlocked.Increment(ref loaded);
-                            Interlocked.Increment(ref _exhibitionsLoadCurrent);
-                        });
-                    });
+                        Interlocked.Increment(ref batchDone);
+                        Interlocked.Increment(ref loaded);
+                        Interlocked.Increment(ref _exhibitionsLoadCurrent);
+                    }).CatchErrors();
                 }
 
                 while (batchDone < batchCount)
@@ -213,7 +210,7 @@ public class LanrolinCloudProvider : MonoBehaviour
         }
         else
         {
-            _errorMessage = result.message;
+            _errorMessage = result?.message ?? "No responce from the server";
             return false;
         }
     }
@@ -221,22 +218,28 @@ public class LanrolinCloudProvider : MonoBehaviour
     private async Task<ExhibitionData> TryGetExhibitionInfo(ExhibitionData data, Action onCompleted)
     {
         string requestLink = $"{ApplicationBehaviour.CLOUD_API_LINK}exhibitiondata/?access-token={_cloudApiAccesToken}&id={data.Id}";
-        var result = await GetApiRequest<ExhibitionInfoResponce>(requestLink);
-        if (result != null && result.status)
+        // The callback runs in finally, so a load that throws still counts as done.
+        try
         {
-            await data.FillAdditionalData(result.data);
-            lock (_avaliableExhibitions) _avaliableExhibitions.Add(data);
-            onCompleted?.Invoke();
-            return data;
+            var result = await GetApiRequest<ExhibitionInfoResponce>(requestLink);
+            if (result != null && result.status)
+            {
+                await data.FillAdditionalData(result.data);
+                lock (_avaliableExhibitions) _avaliableExhibitions.Add(data);
+                return data;
+            }
+            else
+            {
+                var errorMsg = result?.message ?? "null response";
+                Debug.LogWarning($"[Exhibitions] Failed to load exhibition id={data.Id} name={data.Name}: {errorMsg}");
+                DiagnosticLogger.Log("EXHIBITION_LOAD_FAIL", $"id={data.Id} name={data.Name} error={errorMsg}");
+                _errorMessage = errorMsg;
+                return null;
+            }
         }
-        else
+        finally
         {
-            var errorMsg = result?.message ?? "null response";
-            Debug.LogWarning($"[Exhibitions] Failed to load exhibition id={data.Id} name={data.Name}: {errorMsg}");
-            DiagnosticLogger.Log("EXHIBITION_LOAD_FAIL", $"id={data.Id} name={data.Name} error={errorMsg}");
             onCompleted?.Invoke();
-            _errorMessage = errorMsg;
-            return null;
         }
     }
 
@@ -395,7 +398,7 @@ public class LanrolinCloudProvider : MonoBehaviour
                 Debug.Log(uri.Split('?')[0] + "\n" + postRequest.downloadHandler.text);
 
                 bool result = false;
-                if (string.IsNullOrEmpty(postRequest.downloadHandler.error))
+                if (string.IsNullOrEmpty(postRequest.error))
                     result = true;
 
                 postRequest.Dispose();
@@ -418,14 +421,22 @@ public class LanrolinCloudProvider : MonoBehaviour
             {
                 postRequest.certificateHandler = new AcceptAllCertificatesSignedWithASpecificPublicKey();
                 await postRequest.SendWebRequest();
-                if (!string.IsNullOrEmpty(postRequest.downloadHandler.error))
+                if (!string.IsNullOrEmpty(postRequest.error))
                 {
-                    _errorMessage = postRequest.downloadHandler.error;
+                    _errorMessage = postRequest.error;
                     return null;
                 }
                 Debug.Log(uri.Split('?')[0] + "\n" + postRequest.downloadHandler.text);
 
-                T result = JsonConvert.DeserializeObject<T>(postRequest.downloadHandler.text);
+                T result = null;
+                try
+                {
+                    result = JsonConvert.DeserializeObject<T>(postRequest.downloadHandler.text);
+                }
+                catch(Exception)
+                {
+                    Debug.LogError($"Error while parsing responce: \n {postRequest.downloadHandler.text}");
+                }
 
                 postRequest.Dispose();
                 return result;

@@ -102,7 +102,7 @@ public abstract class MediaResource
 
                 await request.SendWebRequest();
 
-                if (string.IsNullOrEmpty(request.downloadHandler.error))
+                if (string.IsNullOrEmpty(request.error))
                 {
                     RawData = request.downloadHandler.data;
                 }

@@ -1,13 +1,23 @@
+using System;
 using System.Runtime.CompilerServices;
-using System.Threading.Tasks;
+using System.Threading;
 
 public class WaitForBackgroundThread
 {
-    public ConfiguredTaskAwaitable.ConfiguredTaskAwaiter GetAwaiter()
-    {        
-        var task = new Task(() => { return; });
-        task.Start();
+    public Awaiter GetAwaiter()
+    {
+        return new Awaiter();
+    }
 
-        return task.ConfigureAwait(false).GetAwaiter();
+    /// <summary>
+    /// Never complete at the check, so the continuation always goes to a thread-pool thread.
+    /// </summary>
+    public struct Awaiter : INotifyCompletion
+    {
+        public bool IsCompleted => false;
+
+        public void OnCompleted(Action continuation) => ThreadPool.QueueUserWorkItem(_ => continuation());
+
+        public void GetResult() { }
     }
 }

@@ -5,7 +5,10 @@ using System.IO;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using System.Linq;
 using System.Threading.Tasks;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
 using Numba.Awaiting.Engine;
 using TMPro;
 using UnityEngine;
@@ -27,7 +30,7 @@ public class ComponentTests
     }
 
     [Fact]
-    public Task Timed_alert_closes_itself_and_a_question_runs_only_its_own_answers() => Engine.Run(async () =>
+    public Task Timed_alert_closes_only_itself_and_a_question_runs_only_its_own_answers() => Engine.Run(async () =>
     {
         var window = Add<AllertWindow>("Allert");
         var group = window.gameObject.AddComponent<CanvasGroup>();
@@ -53,6 +56,13 @@ public class ComponentTests
         Assert.Equal("no", answer);
         yes.onClick.Invoke();
         Assert.Equal("yes", answer);
+        window.ShowAllert("Failed");
+        Assert.False(menu.activeSelf);
+
+        window.ShowAllert("Saved", 0.2f);
+        window.ShowQuestion("Enter now?", () => { }, () => { });
+        await Task.Delay(400);
+        Assert.Equal(1f, group.alpha);
         window.CloseWindow();
         Assert.False(menu.activeSelf);
     });
@@ -240,5 +250,25 @@ public class ComponentTests
         scene.TryAuthorization("visitor@expo.example", "wrong");
         await Eventually(() => errorCanvas.activeSelf);
         Assert.Equal("Invalid username or password", Engine.Get<TMP_Text>(menu, "_errorTextField").text);
+    });
+
+    [Fact]
+    public Task Cloud_calls_answered_by_an_error_page_fail_without_throwing() => Engine.Run(async () =>
+    {
+        await using var page = WebApplication.Create(new[] { "--urls", "http://127.0.0.1:0" });
+        page.MapFallback(() => Results.Content("<html><body>Service unavailable</body></html>", "text/html"));
+        await page.StartAsync();
+        Environment.SetEnvironmentVariable("WEB_STANDIN", page.Urls.First());
+        try
+        {
+            var cloud = Engine.App.CloudProvider;
+            Assert.Equal((false, "No responce from the server"), await cloud.TryAuthorization("visitor@expo.example", "exhibition2026"));
+            Assert.False(await cloud.TryGetExhibitions());
+            await cloud.RefreshProfile();
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("WEB_STANDIN", Engine.Server.Url);
+        }
     });
 }

@@ -83,6 +83,7 @@ public class LauncherTests
 
         launcher.Send("click Remember", "click Submit");
         Assert.Contains("EventsTab: toggle on", launcher.Until(s => s.Contains("MainMenu/Tabs") && !s.Contains(Ready)));
+        Assert.DoesNotContain("exhibition2026", File.ReadAllText(Path.Combine(launcher.User, "prefs.json")));
         launcher.Start();
         Assert.Contains("Authorization/Login: []", launcher.Screen());
     }
@@ -140,6 +141,13 @@ public class LauncherTests
         Assert.Contains("Row(Clone)#6/Demo: \"Demo\"", screen);
         Assert.DoesNotContain("Row(Clone)#5/Demo", screen);
         Assert.DoesNotContain("InvitationOnly", screen);
+
+        // An event without an image URL, and one whose image fails to load, leave the list usable.
+        server.Store.NoImageUrl = "";
+        server.Store.Events.Single(e => e.Name == "Auto Show").Image = "missing.png";
+        launcher.Send("click Refresh");
+        screen = launcher.Until(s => s.Contains("Row(Clone)#1/Name") && !s.Contains(Ready));
+        Assert.Contains("Row(Clone)#2/Image: colour RGBA(1.000, 0.000, 0.000, 1.000)", screen);
     }
 
     [Fact]
@@ -236,12 +244,15 @@ public class LauncherTests
         server.Visitor.AvatarData = Models + "custom-2.glb";
         using var launcher = new Launcher(server);
         Assert.Contains($"[{Models}custom-2.glb]", launcher.SignIn().Split('\n').Single(l => l.StartsWith("avatars RootW")));
-        launcher.Send("click CreateCustomAvatar");
+        launcher.Send("click Male", "click SubmitAvatar");
+        launcher.Until("EventsTab: toggle on");
+        launcher.Send("click AvatarsTab", "click CreateCustomAvatar");
         launcher.WaitOutput("OpenURL https://virtual.expohall.example/profile/avatar/");
         launcher.Until("Avatars/RefreshAvatars: button");
         server.Visitor.AvatarData = Models + "custom-1.glb";
         launcher.Send("click RefreshAvatars");
         var screen = launcher.Until(s => s.Contains($"[{Models}custom-1.glb]") && !s.Contains(Ready));
+        Assert.Contains("DummyMan", screen);
         Assert.Contains("Avatars/CreateCustomAvatar: button", screen);
         Assert.DoesNotContain("RefreshAvatars", screen);
     }

@@ -1,5 +1,6 @@
 // Stand-in for UnityEngine.Networking: UnityWebRequest on HttpClient. The WEB_STANDIN variable (e.g. http://127.0.0.1:5080)
-// sends every request to that address with its path and query kept; an https request consults the certificate handler.
+// sends every request to that address with its path and query kept; an https request consults the certificate handler. As
+// in Unity, a request is created on the main thread only, and a failed one sets error, not downloadHandler.error.
 using System;
 using System.Collections.Generic;
 using System.Net.Http;
@@ -46,7 +47,11 @@ namespace UnityEngine.Networking
         public Result result { get; private set; }
         public string error { get; private set; }
 
-        private UnityWebRequest(string url, HttpMethod method, WWWForm form) { _url = url; _method = method; _form = form; }
+        private UnityWebRequest(string url, HttpMethod method, WWWForm form)
+        {
+            if (Environment.CurrentManagedThreadId != Player.mainThread) throw new InvalidOperationException("Create can only be called from the main thread.");
+            _url = url; _method = method; _form = form;
+        }
 
         public static UnityWebRequest Get(string uri) => new UnityWebRequest(uri, HttpMethod.Get, null);
         public static UnityWebRequest Post(string uri, WWWForm formData) => new UnityWebRequest(uri, HttpMethod.Post, formData);
@@ -87,7 +92,6 @@ namespace UnityEngine.Networking
         {
             result = failure;
             error = message;
-            downloadHandler.error = message;
         }
 
         public void Dispose() { }
