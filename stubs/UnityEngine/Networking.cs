@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
+using Numba.Awaiting.Engine;
 
 namespace UnityEngine
 {
@@ -49,7 +50,7 @@ namespace UnityEngine.Networking
 
         private UnityWebRequest(string url, HttpMethod method, WWWForm form)
         {
-            if (Environment.CurrentManagedThreadId != Player.mainThread) throw new InvalidOperationException("Create can only be called from the main thread.");
+            if (!ContextHelper.IsMainThread) throw new InvalidOperationException("Create can only be called from the main thread.");
             _url = url; _method = method; _form = form;
         }
 
