@@ -62,7 +62,7 @@ public class AuthorizationPanel : MonoBehaviour
         }
 
         ApplicationBehaviour.EnterAsGuest = false;
-        Singleton<ApplicationBehaviour>.Instance.UI.SetActiveAwaiterWindow(true);
+        ApplicationBehaviour.Instance.UI.SetActiveAwaiterWindow(true);
 
         if (_rememberToogle.isOn)
         {
@@ -79,16 +79,16 @@ public class AuthorizationPanel : MonoBehaviour
             PlayerPrefs.Save(); //do it here cos close app no call OnApplicationQuit()
         }
 
-        (bool authSucces, string errorMessage) = await Singleton<ApplicationBehaviour>.Instance.CloudProvider.TryAuthorization(_loginInput.text, _passwordInput.text);
-        Singleton<ApplicationBehaviour>.Instance.UI.SetActiveAwaiterWindow(false);
+        (bool authSucces, string errorMessage) = await ApplicationBehaviour.Instance.CloudProvider.TryAuthorization(_loginInput.text, _passwordInput.text);
+        ApplicationBehaviour.Instance.UI.SetActiveAwaiterWindow(false);
 
         if (authSucces)
         {
-            Singleton<ApplicationBehaviour>.Instance.OnAuthorizationSucces();
+            ApplicationBehaviour.Instance.OnAuthorizationSucces();
         }
         else
         {
-            Singleton<ApplicationBehaviour>.Instance.UI.Allert.ShowAllert($"Authorization error. \n Please try again. \n Error: {errorMessage}", 0);
+            ApplicationBehaviour.Instance.UI.Allert.ShowAllert($"Authorization error. \n Please try again. \n Error: {errorMessage}", 0);
         }
     }
 }

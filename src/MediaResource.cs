@@ -98,7 +98,7 @@ public abstract class MediaResource
 
             try
             {
-                request = Singleton<ApplicationBehaviour>.Instance.CloudProvider.ConfigureGetRequestHTTPS(URI);
+                request = ApplicationBehaviour.Instance.CloudProvider.ConfigureGetRequestHTTPS(URI);
 
                 await request.SendWebRequest();
 
