@@ -29,20 +29,20 @@ public class AuthorizeAsGuestPanel : MonoBehaviour
         ApplicationBehaviour.EnterAsGuest = true;
 
         ApplicationBehaviour.Instance.UI.SetActiveAwaiterWindow(true);
-        (bool, string) isSucces = await ApplicationBehaviour.Instance.CloudProvider
+        (bool, string) authorizationResult = await ApplicationBehaviour.Instance.CloudProvider
             .TryAuthorizationAsGuestPOST(
             _firstNameInput.text,
             _lastNameInput.text);
         ApplicationBehaviour.Instance.UI.SetActiveAwaiterWindow(false);
 
-        if(isSucces.Item1)
+        if(authorizationResult.Item1)
         {
             ApplicationBehaviour.Instance.OnAuthorizationSucces();    
         }
         else
         {
             ApplicationBehaviour.Instance.UI
-                .Allert.ShowAllert($"Authorization error. \n Please try again. \n Error: {isSucces.Item2}");
+                .Allert.ShowAllert($"Authorization error. \n Please try again. \n Error: {authorizationResult.Item2}");
         }
     }
 

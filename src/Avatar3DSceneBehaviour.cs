@@ -34,7 +34,7 @@ public class Avatar3DSceneBehaviour : MonoBehaviour
     private volatile int _distanceMen = 0;
     private volatile int _distanceWomen = 0;
 
-    private  float _selectDurtion = 0.4f;
+    private  float _selectDuration = 0.4f;
 
     private System.Action _internalAfterLoadingAllAvatarsAction;
 
@@ -280,21 +280,21 @@ public class Avatar3DSceneBehaviour : MonoBehaviour
         Vector3 mensEndPos = new Vector3(_zeroPoint.transform.position.x - number, _mensRoot.transform.position.y, _mensRoot.transform.position.z);
         Vector3 womensEndPos = new Vector3(_zeroPoint.transform.position.x - number, _womensRoot.transform.position.y, _womensRoot.transform.position.z);
 
-        Tween.Create(_mensRoot.transform.position, mensEndPos, (pos) => _mensRoot.transform.position = pos, _selectDurtion).Play();
-        Tween.Create(_womensRoot.transform.position, womensEndPos, (pos) => _womensRoot.transform.position = pos, _selectDurtion).Play();
+        Tween.Create(_mensRoot.transform.position, mensEndPos, (pos) => _mensRoot.transform.position = pos, _selectDuration).Play();
+        Tween.Create(_womensRoot.transform.position, womensEndPos, (pos) => _womensRoot.transform.position = pos, _selectDuration).Play();
 
         if (_currentAvatarIndex != number)
         {
             var previousTransform = (_activeGender == OutfitGender.Masculine? _mensRoot : _womensRoot).transform.GetChild(_currentAvatarIndex);
             Vector3 previousEndPos = new Vector3(previousTransform.localPosition.x, previousTransform.localPosition.y, 0.0f);
-            Tween.Create(previousTransform.localPosition, previousEndPos, (pos) => previousTransform.localPosition = pos, _selectDurtion).Play();
+            Tween.Create(previousTransform.localPosition, previousEndPos, (pos) => previousTransform.localPosition = pos, _selectDuration).Play();
         }
 
         var nextTransform = (_activeGender == OutfitGender.Masculine ? _mensRoot : _womensRoot).transform.GetChild(number);
         Vector3 nextEndPos = new Vector3(nextTransform.localPosition.x, nextTransform.localPosition.y, 0.75f);
-        Tween.Create(nextTransform.localPosition, nextEndPos, (pos) => nextTransform.localPosition = pos, _selectDurtion).Play();
+        Tween.Create(nextTransform.localPosition, nextEndPos, (pos) => nextTransform.localPosition = pos, _selectDuration).Play();
 
-        await new WaitForSeconds(_selectDurtion);
+        await new WaitForSeconds(_selectDuration);
         _currentAvatarIndex = number;
 
         _isSelecting = false;

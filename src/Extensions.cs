@@ -8,14 +8,14 @@ using CustomYieldInstr = UnityEngine.CustomYieldInstruction;
 
 public static class Extensions
 {
-    public static ManualAwaiter GetAwaiter(this YieldInstr instructuion)
+    public static ManualAwaiter GetAwaiter(this YieldInstr instruction)
     {
-        return Numba.Awaiting.Engine.ExtensionsHelper.GetAwaiterForInstuction(instructuion);
+        return Numba.Awaiting.Engine.ExtensionsHelper.GetAwaiterForInstuction(instruction);
     }
 
-    public static ManualAwaiter GetAwaiter(this CustomYieldInstr instructuion)
+    public static ManualAwaiter GetAwaiter(this CustomYieldInstr instruction)
     {
-        return Numba.Awaiting.Engine.ExtensionsHelper.GetAwaiterForInstuction(instructuion);
+        return Numba.Awaiting.Engine.ExtensionsHelper.GetAwaiterForInstuction(instruction);
     }
 
     public static ManualAwaiter GetAwaiter(this IEnumerator enumerator)

@@ -27,9 +27,9 @@ public class LanrolinAvatarLoader
             return;
         }
 
-        var redayPlayerMeUrl = url.Replace("/", "").Replace(":", "");
+        var readyPlayerMeUrl = url.Replace("/", "").Replace(":", "");
         
-        var avatarPrefab = Resources.Load<GameObject>($"Avatars/NewAvatars/{redayPlayerMeUrl}");
+        var avatarPrefab = Resources.Load<GameObject>($"Avatars/NewAvatars/{readyPlayerMeUrl}");
 
         if(avatarPrefab != null)
         {

@@ -54,12 +54,12 @@ public class LanrolinCloudProvider : MonoBehaviour
         return (result.status, result.message);
     }
 
-    public async Task<(bool, string)> TryAuthorizationAsGuestPOST(string firstName, string lastNme)
+    public async Task<(bool, string)> TryAuthorizationAsGuestPOST(string firstName, string lastName)
     {
         _errorMessage = string.Empty;
         WWWForm form = new WWWForm();
         form.AddField("first_name", firstName);
-        form.AddField("last_name", lastNme);
+        form.AddField("last_name", lastName);
         string requestLink = $"{ApplicationBehaviour.CLOUD_API_LINK}fetchguesttoken/";
 
         AuthorizationResponce result = await PostApiRequest<AuthorizationResponce>(requestLink, form);
@@ -74,8 +74,8 @@ public class LanrolinCloudProvider : MonoBehaviour
             var profileLoaded = await TryGetProfile();
             if (profileLoaded)
             {
-                var exhributionsLoaded = await TryGetExhibitions();
-                if (exhributionsLoaded)
+                var exhibitionsLoaded = await TryGetExhibitions();
+                if (exhibitionsLoaded)
                 {
                     return (true, null);
                 }
@@ -112,8 +112,8 @@ public class LanrolinCloudProvider : MonoBehaviour
             var profileLoaded = await TryGetProfile();
             if (profileLoaded)
             {
-                var exhributionsLoaded = await TryGetExhibitions();
-                if (exhributionsLoaded)
+                var exhibitionsLoaded = await TryGetExhibitions();
+                if (exhibitionsLoaded)
                 {
                     return true;
                 }
@@ -268,7 +268,7 @@ public class LanrolinCloudProvider : MonoBehaviour
         }
     }
 
-    public async Task<(ExhibitionInviteData, string)> TryGetEhxibitionInviteByHash(string hash)
+    public async Task<(ExhibitionInviteData, string)> TryGetExhibitionInviteByHash(string hash)
     {
         var requestLink = $"{ApplicationBehaviour.CLOUD_API_LINK}exhibitiondatabyhash/?access-token={_cloudApiAccesToken}&link_hash={hash}";
         var result = await GetApiRequest<InviteByHashResponce>(requestLink);

@@ -55,7 +55,7 @@ public class LanrolinToggle : Toggle, ITooltipHolder
         });
         onValueChanged.AddListener(value =>
         {
-            UpdateTargetGaraphicVisualState();
+            UpdateTargetGraphicVisualState();
         });
 
 
@@ -67,7 +67,7 @@ public class LanrolinToggle : Toggle, ITooltipHolder
     protected override void OnEnable()
     {
         base.OnEnable();
-        UpdateTargetGaraphicVisualState();
+        UpdateTargetGraphicVisualState();
     }
 
     /// <summary>
@@ -76,7 +76,7 @@ public class LanrolinToggle : Toggle, ITooltipHolder
     public new void SetIsOnWithoutNotify(bool value)
     {
         base.SetIsOnWithoutNotify(value);
-        UpdateTargetGaraphicVisualState();
+        UpdateTargetGraphicVisualState();
     }
 
     public override void OnPointerEnter(PointerEventData eventData)
@@ -117,7 +117,7 @@ public class LanrolinToggle : Toggle, ITooltipHolder
     /// The checkmark graphic is preferred over targetGraphic, sprite mode over colour mode; either
     /// graphic must be an Image.
     /// </summary>
-    public void UpdateTargetGaraphicVisualState()
+    public void UpdateTargetGraphicVisualState()
     {
         if (graphic != null)
         {

@@ -17,9 +17,9 @@ public class LoadingSceneBehaviour : MonoBehaviour
         HandleAuthorizationResult(await ApplicationBehaviour.Instance.CloudProvider.TryAuthorization(login, password));
     }
 
-    private void HandleAuthorizationResult((bool IsSusccessAuth, string ErrorMessage) result)
+    private void HandleAuthorizationResult((bool IsSuccessAuth, string ErrorMessage) result)
     {
-        if (result.IsSusccessAuth)
+        if (result.IsSuccessAuth)
         {
             _menuManager.OpenMainWindow(true);
         }

@@ -57,7 +57,7 @@ public class LoadingSceneMenuManager : MonoBehaviour
 
         _loadingCanvas.SetActive(true);
 
-        ExhibitionData newExbihion = null;
+        ExhibitionData newExhibition = null;
 
         _exhibitionInviteInput.text = string.Empty;
 
@@ -66,9 +66,9 @@ public class LoadingSceneMenuManager : MonoBehaviour
 
         _refreshing = false;
 
-        if (newExbihion != null)
+        if (newExhibition != null)
         {
-            _allertWindow.ShowQuestion("New event:\n" + newExbihion.Name + " \n Do you want enter now?", () => { }, () => { _allertWindow.CloseWindow(); });
+            _allertWindow.ShowQuestion("New event:\n" + newExhibition.Name + " \n Do you want enter now?", () => { }, () => { _allertWindow.CloseWindow(); });
         }
     }
 

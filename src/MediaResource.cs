@@ -165,7 +165,7 @@ public abstract class MediaResource
     /// <summary>
     /// On a change exactly one event fires, the remote one when fromRemote is true.
     /// </summary>
-    public virtual void SetRepeatabletatus(bool value, bool fromRemote = false)
+    public virtual void SetRepeatableStatus(bool value, bool fromRemote = false)
     {
         if (IsRepeatable != value)
         {

@@ -33,17 +33,17 @@ public class RegistrationPanel : MonoBehaviour
         }
 
         ApplicationBehaviour.Instance.UI.SetActiveAwaiterWindow(true);
-        var registrerResult = await ApplicationBehaviour.Instance.CloudProvider.RegisterNewUser(_loginInput.text, _passwordInput.text, _firstNameInput.text, _lastNameInput.text);
+        var registerResult = await ApplicationBehaviour.Instance.CloudProvider.RegisterNewUser(_loginInput.text, _passwordInput.text, _firstNameInput.text, _lastNameInput.text);
         ApplicationBehaviour.Instance.UI.SetActiveAwaiterWindow(false);
 
         // Item1 is the success flag and Item2 the server message shown on failure.
-        if (registrerResult.Item1)
+        if (registerResult.Item1)
         {
             SetActive(false);
         }
         else
         {
-            ApplicationBehaviour.Instance.UI.Allert.ShowAllert(registrerResult.Item2);
+            ApplicationBehaviour.Instance.UI.Allert.ShowAllert(registerResult.Item2);
         }
     }
 

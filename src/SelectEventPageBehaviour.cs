@@ -103,7 +103,7 @@ public class SelectEventPageBehaviour : TabContent
         ApplicationBehaviour.Instance.UI.SetActiveAwaiterWindow(true);
 
         ExhibitionData hashedExhibition = null;
-        var exhibitionInvite = await ApplicationBehaviour.Instance.CloudProvider.TryGetEhxibitionInviteByHash(ApplicationBehaviour.Instance.EventHash);
+        var exhibitionInvite = await ApplicationBehaviour.Instance.CloudProvider.TryGetExhibitionInviteByHash(ApplicationBehaviour.Instance.EventHash);
         if(exhibitionInvite.Item1 == null)
         {
             ApplicationBehaviour.Instance.UI.Allert.ShowAllert(string.IsNullOrEmpty(exhibitionInvite.Item2) ? "Some error was happened. Please try again." : exhibitionInvite.Item2);

@@ -21,7 +21,7 @@ internal static class StringCompressor
     /// MD5 of the UTF-8 bytes as 32 uppercase hex characters, two per byte, e.g. byte 10 gives
     /// "0A".
     /// </summary>
-    public static string CompresssMD5(string text)
+    public static string ComputeMD5(string text)
     {
         using (var md5 = MD5.Create())
         {

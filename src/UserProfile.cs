@@ -49,7 +49,7 @@ public class UserProfile
 	/// </summary>
 	public void Initialize(string localUserUniqKey)
 	{
-		CommunicationId = StringCompressor.CompresssMD5(localUserUniqKey);
+		CommunicationId = StringCompressor.ComputeMD5(localUserUniqKey);
 	}
 
 	public string SerializeForOtherVisitors()

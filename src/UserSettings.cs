@@ -111,10 +111,10 @@ public static class UserSettings
         }
     }
 
-    public static void LoadSettings(bool avtoApply)
+    public static void LoadSettings(bool autoApply)
     {
         DeserializeSettings();
-        if (avtoApply)
+        if (autoApply)
         {
             ApplyLoadedSettings();
         }

@@ -130,8 +130,8 @@ public class ComponentTests
         image.RepeatableStatusChangedFromRemote += (_, v) => events += "remote " + v + ";";
         image.SetSelectStatus(true);
         image.SetSelectStatus(true);
-        image.SetRepeatabletatus(true, true);
-        image.SetRepeatabletatus(false);
+        image.SetRepeatableStatus(true, true);
+        image.SetRepeatableStatus(false);
         Assert.Equal(("tech", "select True;remote True;repeat False;"), (image.Name, events));
 
         var sprite = (Sprite)await image.GetPlayable();
