@@ -198,7 +198,7 @@ public class ApplicationBehaviour : Singleton<ApplicationBehaviour>
 
         var labelGO = new GameObject("ProgressLabel");
         labelGO.transform.SetParent(canvasGO.transform, false);
-        _progressLabel = labelGO.AddComponent<UnityEngine.UI.Text>();
+        _progressLabel = labelGO.AddComponent<Text>();
         _progressLabel.text = "";
         _progressLabel.font = Resources.GetBuiltinResource<Font>("LegacyRuntime.ttf");
         if (_progressLabel.font == null)
@@ -312,7 +312,7 @@ public class ApplicationBehaviour : Singleton<ApplicationBehaviour>
             if (_forceHoverActive)
             {
                 _forceHoverActive = false;
-                var pe = new PointerEventData(UnityEngine.EventSystems.EventSystem.current) { position = Input.mousePosition };
+                var pe = new PointerEventData(EventSystem.current) { position = Input.mousePosition };
                 _cachedSubmitButton.OnPointerExit(pe);
             }
             return;
@@ -325,9 +325,9 @@ public class ApplicationBehaviour : Singleton<ApplicationBehaviour>
         if (contains && !_forceHoverActive)
         {
             // Если raycast уже попадает в Submit или его ребёнка — hover обработается штатно, force не делаем.
-            var pe = new PointerEventData(UnityEngine.EventSystems.EventSystem.current) { position = screenPoint };
-            var raycastResults = new System.Collections.Generic.List<RaycastResult>();
-            UnityEngine.EventSystems.EventSystem.current.RaycastAll(pe, raycastResults);
+            var pe = new PointerEventData(EventSystem.current) { position = screenPoint };
+            var raycastResults = new List<RaycastResult>();
+            EventSystem.current.RaycastAll(pe, raycastResults);
             bool raycastHitSubmit = false;
             for (int i = 0; i < raycastResults.Count; i++)
             {
@@ -347,7 +347,7 @@ public class ApplicationBehaviour : Singleton<ApplicationBehaviour>
         else if (!contains && _forceHoverActive)
         {
             _forceHoverActive = false;
-            var pe = new PointerEventData(UnityEngine.EventSystems.EventSystem.current) { position = screenPoint };
+            var pe = new PointerEventData(EventSystem.current) { position = screenPoint };
             _cachedSubmitButton.OnPointerExit(pe);
         }
     }

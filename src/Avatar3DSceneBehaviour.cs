@@ -62,7 +62,6 @@ public class Avatar3DSceneBehaviour : MonoBehaviour
             _womenAvatars.Remove(_customAvatar);
         }
 
-        _internalAfterLoadingAllAvatarsAction = null;
         _internalAfterLoadingAllAvatarsAction = async () =>
         {
             await new WaitForSeconds(1f);

@@ -10,22 +10,22 @@ public static class Extensions
 {
     public static ManualAwaiter GetAwaiter(this YieldInstr instruction)
     {
-        return Numba.Awaiting.Engine.ExtensionsHelper.GetAwaiterForInstuction(instruction);
+        return ExtensionsHelper.GetAwaiterForInstuction(instruction);
     }
 
     public static ManualAwaiter GetAwaiter(this CustomYieldInstr instruction)
     {
-        return Numba.Awaiting.Engine.ExtensionsHelper.GetAwaiterForInstuction(instruction);
+        return ExtensionsHelper.GetAwaiterForInstuction(instruction);
     }
 
     public static ManualAwaiter GetAwaiter(this IEnumerator enumerator)
     {
-        return Numba.Awaiting.Engine.ExtensionsHelper.GetAwaiterForEnumerator(enumerator);
+        return ExtensionsHelper.GetAwaiterForEnumerator(enumerator);
     }
 
     public static ManualAwaiter<AssetBundleRequest> GetAwaiter(this AssetBundleRequest request)
     {        
-        return Numba.Awaiting.Engine.ExtensionsHelper.GetAwaiterWithResultForInstuction(request);
+        return ExtensionsHelper.GetAwaiterWithResultForInstuction(request);
     }
 
 

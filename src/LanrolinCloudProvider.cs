@@ -174,8 +174,7 @@ public class LanrolinCloudProvider : MonoBehaviour
 
                 for (int i = batchStart; i < batchEnd; i++)
                 {
-                    int idx = i;
-                    TryGetExhibitionInfo(result.data[idx], () =>
+                    TryGetExhibitionInfo(result.data[i], () =>
                     {
                         Interlocked.Increment(ref batchDone);
                         Interlocked.Increment(ref loaded);
@@ -300,7 +299,7 @@ public class LanrolinCloudProvider : MonoBehaviour
         form.AddField("data", StringCompressor.CompressString(recipeString));
         string requestLink = $"{ApplicationBehaviour.CLOUD_API_LINK}updateavatar/?access-token={_cloudApiAccesToken}";
 
-        var result = await PostApiRequest(requestLink, form);
+        await PostApiRequest(requestLink, form);
     }
 
     public async Task RefreshProfile()
@@ -314,7 +313,7 @@ public class LanrolinCloudProvider : MonoBehaviour
         form.AddField("id", exhibitionID);
         string requestLink = $"{ApplicationBehaviour.CLOUD_API_LINK}visit/?access-token={_cloudApiAccesToken}";
 
-        var result = await PostApiRequest(requestLink, form);
+        await PostApiRequest(requestLink, form);
     }
 
     public async void Metric_ExhibitionExit(int exhibitionID)
@@ -322,7 +321,7 @@ public class LanrolinCloudProvider : MonoBehaviour
         WWWForm form = new WWWForm();
         form.AddField("id", exhibitionID);
         string requestLink = $"{ApplicationBehaviour.CLOUD_API_LINK}leave/?access-token={_cloudApiAccesToken}";
-        var result = await PostApiRequest(requestLink, form);
+        await PostApiRequest(requestLink, form);
     }
 
     public UnityWebRequest ConfigureGetRequestHTTPS(string uri)

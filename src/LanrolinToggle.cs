@@ -39,8 +39,8 @@ public class LanrolinToggle : Toggle, ITooltipHolder
     /// </summary>
     protected override void Awake()
     {
-        Transform transform = this.transform.parent;
-        ToggleGroup group = transform?.GetComponent<ToggleGroup>();
+        Transform parent = transform.parent;
+        ToggleGroup group = parent?.GetComponent<ToggleGroup>();
         if (group != null)
         {
             this.group = group;
@@ -125,11 +125,11 @@ public class LanrolinToggle : Toggle, ITooltipHolder
             {
                 if (isOn)
                 {
-                    ((graphic as Image)).sprite = onStateSprite;
+                    (graphic as Image).sprite = onStateSprite;
                 }
                 else
                 {
-                    ((graphic as Image)).sprite = offStateSprite;
+                    (graphic as Image).sprite = offStateSprite;
                 }
             }
             else if (toggleByColor)
@@ -155,11 +155,11 @@ public class LanrolinToggle : Toggle, ITooltipHolder
             {
                 if (isOn)
                 {
-                    ((targetGraphic as Image)).sprite = onStateSprite;
+                    (targetGraphic as Image).sprite = onStateSprite;
                 }
                 else
                 {
-                    ((targetGraphic as Image)).sprite = offStateSprite;
+                    (targetGraphic as Image).sprite = offStateSprite;
                 }
             }
             else if (toggleByColor)

@@ -42,7 +42,7 @@ public class UserProfile
 	/// <summary>
 	/// A null last_name still leaves the trailing space, e.g. "Anna ".
 	/// </summary>
-	public string DisplayName => (this.first_name + " " + this.last_name);
+	public string DisplayName => first_name + " " + last_name;
 
 	/// <summary>
 	/// Call before SerializeForOtherVisitors, or CommunicationId is sent as null.
@@ -54,9 +54,7 @@ public class UserProfile
 
 	public string SerializeForOtherVisitors()
 	{
-		
-		string json = Newtonsoft.Json.JsonConvert.SerializeObject(this);
-		return json;
+		return JsonConvert.SerializeObject(this);
 	}
 
 	public void AfterDeserializeFromRemoteVisitor()

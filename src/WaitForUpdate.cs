@@ -1,6 +1,5 @@
 using Numba.Awaiting.Engine;
 using System.Collections;
-using System.Threading;
 
 public class WaitForUpdate
 {
@@ -14,10 +13,7 @@ public class WaitForUpdate
         }
         else
         {
-            ContextHelper.UnitySynchronizationContext.Post(new SendOrPostCallback((object state) =>
-            {
-                awaiter.RunContinuation();                
-            }), null);
+            ContextHelper.UnitySynchronizationContext.Post(_ => awaiter.RunContinuation(), null);
         }
 
         return awaiter;
