@@ -201,8 +201,9 @@ public static class Program
         shade.raycastTarget = false;
         awaiter.GetComponent<Canvas>().enabled = false;
         Node("Spinner", awaiter.transform, 0, 0, 100, 100).AddComponent<ImageRotator>();
-        awaiter.transform.GetChild(0).GetComponent<Image>().sprite = NewSprite("Spinner");
-        awaiter.transform.GetChild(0).GetComponent<Image>().raycastTarget = false;
+        var spinner = awaiter.transform.GetChild(0).GetComponent<Image>();
+        spinner.sprite = NewSprite("Spinner");
+        spinner.raycastTarget = false;
 
         Set(ui, "_authorization", authorization);
         Set(ui, "_mainMenu", mainMenu);
